@@ -35,7 +35,7 @@ namespace RateBusterBet
         //ログを書き出す
         public void WriteLog(string directory = "", string fileName = null)
         {
-            if (!Directory.Exists(directory))
+            if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 Directory.CreateDirectory(directory);
 
             if (string.IsNullOrWhiteSpace(fileName))
@@ -48,9 +48,8 @@ namespace RateBusterBet
 
             try
             {
-                // OpenOrCreate does not truncate, but the timestamped default name normally makes
-                // a new file each run.
-                using (var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                // An existing file of the same name is truncated and replaced by this run's log.
+                using (var stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite))
                 using (var writer = new StreamWriter(stream))
                 {
                     foreach (var item in _logs)
@@ -99,10 +98,9 @@ namespace RateBusterBet
                 }
                 catch 
                 {
-                    // On failure one false flag per record in the whole input is added on top of
-                    // flags already recorded for earlier batches, so the flag count then exceeds
-                    // the record count.
-                    for (int i = 0; i < total; i++)
+                    // On failure one false flag is added for each record not yet flagged, so the
+                    // flag count matches the record count.
+                    for (int i = index; i < total; i++)
                         _resultFlags.Add(false);
                     AddLog($"Bet-買い目文字列の解釈に失敗({betString})");
                     return 2;
@@ -113,7 +111,7 @@ namespace RateBusterBet
                     client.LoginAsync().Wait();
                     if (!string.IsNullOrWhiteSpace(client.Error))
                     {
-                        for (int i = 0; i < total; i++)
+                        for (int i = index; i < total; i++)
                             _resultFlags.Add(false);
                         AddLog($"Bet-ログインに失敗");
                         return 1;
@@ -124,7 +122,7 @@ namespace RateBusterBet
                     // and their amounts stay in KounyuKingaku.
                     if (client.Response.erc != "000")
                     {
-                        for (int i = 0; i < total; i++)
+                        for (int i = index; i < total; i++)
                             _resultFlags.Add(false);
                         AddLog($"Bet-投票に失敗({client.Error})");
                         return 3;
@@ -170,9 +168,13 @@ namespace RateBusterBet
         public int Win5Bet(string betString)
         {
             IPATWIN5BetData[] bets;
+            DateTime date;
             try
             {
                 bets= EnumWin5Bet(betString).ToArray();
+                // The date for the whole jackpot request is read from the first record only, with
+                // the current year; a missing or unreadable date is a parse failure.
+                date = new DateTime(DateTime.Today.Year, int.Parse(betString.Substring(1, 2)), int.Parse(betString.Substring(3, 2)));
             }
             catch
             {
@@ -186,9 +188,6 @@ namespace RateBusterBet
             _resultFlags.Clear();
             _kounyuKingaku = 0;
             var total = bets.Length;
-            // The date for the whole jackpot request is read from the first record only, with the
-            // current year.
-            DateTime date = new DateTime(DateTime.Today.Year, int.Parse(betString.Substring(1, 2)), int.Parse(betString.Substring(3, 2)));
             while (index < bets.Length)
             {
                 if (index > 0)
@@ -202,7 +201,7 @@ namespace RateBusterBet
                 }
                 catch
                 {
-                    for (int i = 0; i < bets.Length; i++)
+                    for (int i = index; i < bets.Length; i++)
                         _resultFlags.Add(false);
                     AddLog($"Win5Bet-買い目文字列の解釈に失敗({betString})");
                     return 2;
@@ -213,7 +212,7 @@ namespace RateBusterBet
                     client.LoginAsync().Wait();
                     if (!string.IsNullOrWhiteSpace(client.Error))
                     {
-                        for (int i = 0; i < total; i++)
+                        for (int i = index; i < total; i++)
                             _resultFlags.Add(false);
                         AddLog("Win5Bet-ログイン失敗");
                         return 1;
@@ -222,7 +221,7 @@ namespace RateBusterBet
                     client.Win5BetAsync(date).Wait();
                     if (client.Response.erc != "000")
                     {
-                        for (int i = 0; i < total; i++)
+                        for (int i = index; i < total; i++)
                             _resultFlags.Add(false);
                         AddLog($"Win5Bet-投票に失敗({client.Error}):{betString}");
                         return 3;

@@ -152,14 +152,13 @@ namespace RateBusterBet
                 Console.WriteLine("投票文字列のパースに失敗しました");
                 return 2;
             }
-            if (betResult == 3)
+            if (betResult == 3 || betResult == 9)
             {
                 Console.WriteLine("その他のエラーが発生しました");
                 return 3;
             }
 
-            // Bet and Win5Bet never return 4, and GetBalance's 9 is not matched by any of these
-            // checks, so it falls through to the success message and exit code 0.
+            // Bet and Win5Bet never return 4; GetBalance's 9 (an exception) is reported as 3 above.
             if (betResult == 4)
             {
                 Console.WriteLine("投票の一部が失敗しました");

@@ -13,7 +13,7 @@ namespace RateBusterBet.Tests
         const string Empty = "000000000000000000";
         const string Uma1 = "100000000000000000";
 
-        static string Account(int balance)
+        static string Account(object balance)
         {
             return $"inet0001\n12345678\n1234\n5678\n{balance}\n0\n0\n1000\n";
         }
@@ -39,7 +39,7 @@ namespace RateBusterBet.Tests
             public string Log { get { return string.Concat(Directory.GetFiles(Path.Combine(Dir, "log")).Select(File.ReadAllText)); } }
         }
 
-        static Run Start(string betString, int balance, params string[] args)
+        static Run Start(string betString, object balance, params string[] args)
         {
             var dir = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(dir, "ipat-account.txt"), Account(balance));
@@ -89,6 +89,11 @@ namespace RateBusterBet.Tests
             Assert.Equal(0, run.ExitCode);
             Assert.Equal(new[] { "54321", "0", "0", "1000" }, run.Output);
             Assert.True(Directory.Exists(Path.Combine(run.Dir, "log")));
+
+            //口座ファイルが読めず照会が例外になったときは成功にしない
+            var broken = Start(null, "abc", "balance", "inet0001", "12345678", "1234", "5678", "out.txt");
+            Assert.Equal(3, broken.ExitCode);
+            Assert.False(File.Exists(Path.Combine(broken.Dir, "out.txt")));
         }
 
         [Theory]
@@ -118,6 +123,7 @@ namespace RateBusterBet.Tests
         [InlineData("bet", "cut")]
         [InlineData("bet", "zero")]
         [InlineData("win5bet", "nohorse")]
+        [InlineData("win5bet", "empty")]
         public void UnparsableBetStringExits2(string mode, string kind)
         {
             string betString;
@@ -125,8 +131,10 @@ namespace RateBusterBet.Tests
                 betString = BetRecord(1) + BetRecord(1).Substring(0, 40);
             else if (kind == "zero")
                 betString = BetRecord(1) + BetRecord(0);
-            else
+            else if (kind == "nohorse")
                 betString = Win5Record(Uma1, 1) + Win5Record(Empty, 1);
+            else
+                betString = "";
             var run = Start(mode, betString);
             Assert.Equal(2, run.ExitCode);
             Assert.False(File.Exists(Path.Combine(run.Dir, "out.txt")));
