@@ -80,7 +80,7 @@ namespace RateBusterBet
             int index = 0;
             // Records are sent in batches of 255, each on a new client and login; a 4-second pause
             // separates batches.
-            int single = 255;
+            int batchSize = 255;
             _resultFlags.Clear();
             _kounyuKingaku = 0;
 
@@ -89,7 +89,7 @@ namespace RateBusterBet
             {
                 if (index > 0)
                     Thread.Sleep(4000);
-                var parts = bets.Skip(index).Take(single);
+                var parts = bets.Skip(index).Take(batchSize);
                 var client = new IPATClient(_setting);
                 try
                 {
@@ -159,7 +159,7 @@ namespace RateBusterBet
                 }
 
                 // A partly failed batch still counts as success; the method never returns 4.
-                index += single;
+                index += batchSize;
             }
             return 0;
         }
@@ -184,7 +184,7 @@ namespace RateBusterBet
 
             int index = 0;
             // Jackpot batches hold at most 50 records, against 255 for normal bets.
-            int single = 50;
+            int batchSize = 50;
             _resultFlags.Clear();
             _kounyuKingaku = 0;
             var total = bets.Length;
@@ -192,7 +192,7 @@ namespace RateBusterBet
             {
                 if (index > 0)
                     Thread.Sleep(4000);
-                var parts = bets.Skip(index).Take(single);
+                var parts = bets.Skip(index).Take(batchSize);
                 var client = new IPATClient(_setting);
                 try
                 {
@@ -255,7 +255,7 @@ namespace RateBusterBet
                     return 3;
                 }
 
-                index += single;
+                index += batchSize;
             }
             return 0;
         }
