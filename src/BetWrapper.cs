@@ -40,8 +40,7 @@ namespace RateBusterBet
 
             if (string.IsNullOrWhiteSpace(fileName))
             {
-                var current = DateTime.Now;
-                fileName = $"log{current:yyyyMMddHHmmss}.log";
+                fileName = $"log{DateTime.Now:yyyyMMddHHmmss}.log";
             }
 
             var path = Path.Combine(directory, fileName);
@@ -392,10 +391,9 @@ namespace RateBusterBet
 
         private void AddLog(string log)
         {
-            var current = DateTime.Now;
             // Each entry is prefixed with a local timestamp to the second, such as
             // "20240102153000:".
-            _logs.Add($"{current:yyyyMMddHHmmss}:{log}");
+            _logs.Add($"{DateTime.Now:yyyyMMddHHmmss}:{log}");
 
         }
         #endregion
